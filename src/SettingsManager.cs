@@ -27,8 +27,9 @@ namespace CommonData
         {
             if (null == xDoc)
             {
-                xDoc = new XmlDocument();
-                xDoc.Load(ConfigPath);
+                XmlDocument loaded = new XmlDocument();
+                loaded.Load(ConfigPath);
+                xDoc = loaded;
                 // The encrypted key is written before the plain one is deleted, and an existing
                 // encrypted value is kept rather than overwritten by the old plain text.
                 if (xDoc.SelectNodes("configuration/appSettings/add[@key=\"FreeDNSUserName\"]").Count > 0)
