@@ -84,13 +84,13 @@ namespace CommonData
         /// </summary>
         private static void AddSetting(string settingName, string value)
         {
-            XmlAttribute xAttr1 = xDoc.CreateAttribute("key");
-            xAttr1.Value = settingName;
-            XmlAttribute xAttr2 = xDoc.CreateAttribute("value");
-            xAttr2.Value = value;
+            XmlAttribute xKeyAttr = xDoc.CreateAttribute("key");
+            xKeyAttr.Value = settingName;
+            XmlAttribute xValueAttr = xDoc.CreateAttribute("value");
+            xValueAttr.Value = value;
             XmlElement elem = xDoc.CreateElement("add");
-            elem.Attributes.Append(xAttr1);
-            elem.Attributes.Append(xAttr2);
+            elem.Attributes.Append(xKeyAttr);
+            elem.Attributes.Append(xValueAttr);
             xDoc.SelectNodes("configuration/appSettings")[0].AppendChild(elem);
             Save();
         }
@@ -352,7 +352,7 @@ namespace CommonData
                 return string.Empty;
             }
 
-            byte[] param = Encoding.UTF8.GetBytes(plainText);
+            byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
 
             // Key derivation must use the same password, salt and default iteration count as
             // Decrypt, or stored credentials no longer decrypt.
@@ -374,7 +374,7 @@ namespace CommonData
             {
                 using (CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, ict, CryptoStreamMode.Write))
                 {
-                    objCryptoStream.Write(param, 0, param.Length);
+                    objCryptoStream.Write(plainTextBytes, 0, plainTextBytes.Length);
                     // Flushing before ToArray is required, otherwise the last padded block is
                     // missing from the result.
                     objCryptoStream.FlushFinalBlock();
