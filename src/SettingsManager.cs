@@ -15,7 +15,7 @@ namespace CommonData
 
         private static readonly string PasswordHash = @"PASSWORD_PLACEHOLDER";
         private static readonly string SaltKey = @"SALT_PLACEHOLDER";
-        private static readonly string VIKey = @"IV_PLACEHOLDER16";
+        private static readonly string IVKey = @"IV_PLACEHOLDER16";
 
         private static XmlDocument xDoc = null;
         /// <summary>
@@ -366,7 +366,7 @@ namespace CommonData
             objRijndaelManaged.Padding = PaddingMode.Zeros;
 
             // The IV string must give exactly 16 ASCII bytes, the Rijndael default block size.
-            ICryptoTransform ict = objRijndaelManaged.CreateEncryptor(key, Encoding.ASCII.GetBytes(VIKey));
+            ICryptoTransform ict = objRijndaelManaged.CreateEncryptor(key, Encoding.ASCII.GetBytes(IVKey));
 
             byte[] result;
 
@@ -407,7 +407,7 @@ namespace CommonData
             // reject as invalid padding.
             objRijndaelManaged.Padding = PaddingMode.None;
 
-            ICryptoTransform ict = objRijndaelManaged.CreateDecryptor(key, Encoding.ASCII.GetBytes(VIKey));
+            ICryptoTransform ict = objRijndaelManaged.CreateDecryptor(key, Encoding.ASCII.GetBytes(IVKey));
 
             MemoryStream objMemoryStream = new MemoryStream(encryptedTextBytes);
             CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, ict, CryptoStreamMode.Read);
